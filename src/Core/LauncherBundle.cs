@@ -92,6 +92,11 @@ public sealed class LauncherBundle
         return b;
     }
 
+    /// <summary>Builds <paramref name="job"/>'s PKG with this launcher into <paramref name="outputFolder"/>, reporting
+    /// the fraction done.</summary>
+    public PackResult Pack(GameJob job, string outputFolder, IProgress<double>? progress, TitleRegistry? registry,
+        CancellationToken ct) => PackJob.Build(job, this, outputFolder, registry, (_, f) => progress?.Report(f), ct);
+
     /// <summary>
     /// Property names must match launcher.json's keys exactly: System.Text.Json matches names
     /// case-sensitively by default.

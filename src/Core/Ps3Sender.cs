@@ -78,4 +78,63 @@ public static class Ps3Sender
     private static readonly string[] LauncherFolders = { "USRDIR/LICENSES", "USRDIR/fonts" };
 
     private static readonly string[] OptionalFiles = { "SND0.AT3" };
+
+    /// <summary>
+    /// Puts the game inside the PKG at <paramref name="pkgPath"/> in /dev_hdd0/game/&lt;title ID&gt;: each file goes up
+    /// under a temporary name and takes its own once all are up, gbaforge.ini last. A folder there that isn't one
+    /// of ours is refused; one that is is updated, its saves kept. A failure or a stop removes the partial copies.
+    /// </summary>
+    public static async Task<Outcome> Send(GameJob job, string pkgPath, Action<Action> onWindow,
+        IProgress<(string, double)>? progress, string host, CancellationToken ct, bool removePkg)
+    {
+        var entries = PkgBuilder.Read(File.ReadAllBytes(pkgPath));
+        // gbaforge.ini goes last, so a game whose ini is in place is complete.
+        var files = entries.Where(e => !e.IsDirectory).OrderBy(e => e.Name == Ini).ToList();
+        long total = Math.Max(1, files.Sum(f => (long)f.Data!.Length)), sent = 0;
+        var game = "/dev_hdd0/game/" + job.TitleId;
+        using var ftp = new Ps3Ftp(host);
+        await ftp.Connect(ct);
+        var (present, ours, _, _) = await Installed(ftp, game, ct);
+        if (present && !ours)
+            throw new Ps3Exception(Localizer.Translate("{0} on the PS3 isn't a game made by GBA Forge for PS3, so it's " +
+                                       "left as it is.", job.TitleId));
+        var up = new List<string>();
+        try
+        {
+            foreach (var dir in entries.Where(e => e.IsDirectory)) await ftp.MakeDirectory(game + "/" + dir.Name);
+            foreach (var f in files)
+            {
+                ct.ThrowIfCancellationRequested();
+                var done = sent;
+                up.Add(f.Name);
+                await ftp.Upload(game + "/" + f.Name + Temp, f.Data!,
+                    new Progress<double>(p => progress?.Report((f.Name, (done + p * f.Data!.Length) / total))), ct);
+                sent += f.Data!.Length;
+                progress?.Report((f.Name, (double)sent / total));
+            }
+            ct.ThrowIfCancellationRequested();
+        }
+        catch
+        {
+            foreach (var name in up)
+                try { await ftp.Delete(game + "/" + name + Temp); } catch { }
+            throw;
+        }
+        // The launcher's folders are replaced whole: what the new game doesn't carry goes.
+        foreach (var folder in LauncherFolders)
+            foreach (var name in await ftp.ListNames(game + "/" + folder, ct) ?? new List<string>())
+                if (!files.Any(f => f.Name == folder + "/" + name || f.Name + Temp == folder + "/" + name))
+                    await ftp.Delete(game + "/" + folder + "/" + name);
+        foreach (var f in files)
+        {
+            var to = game + "/" + f.Name;
+            if (!await ftp.Delete(to) && await ftp.Size(to) >= 0)
+                throw new Ps3Exception(Localizer.Translate("The PS3 wouldn't delete {0}.", to));
+            await ftp.Rename(to + Temp, to);
+        }
+        foreach (var optional in OptionalFiles.Where(o => files.All(f => f.Name != o)))
+            await ftp.Delete(game + "/" + optional);
+        if (removePkg) File.Delete(pkgPath);
+        return present ? Outcome.Updated : Outcome.Installed;
+    }
 }

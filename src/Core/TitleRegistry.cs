@@ -66,6 +66,27 @@ public sealed class TitleRegistry
         catch (Exception e) when (e is IOException or UnauthorizedAccessException or NotSupportedException) { return false; }
         finally { try { File.Delete(probe); } catch { } }
     });
+    /// <summary>Keeps <paramref name="titleId"/> as built today for this title and ROM, and saves the registry
+    /// (write then swap, so a crash mid-write can't leave a truncated file).</summary>
+    public void Record(string titleId, string title, uint crc32)
+    {
+        lock (gate)
+        {
+            entries[titleId] = new Entry
+            {
+                Title = title,
+                Crc32 = crc32.ToString("X8"),
+                Built = DateTime.Now.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture),
+            };
+            var json = JsonSerializer.Serialize(entries, new JsonSerializerOptions { WriteIndented = true });
+            lock (fileGate)
+            {
+                string tmp = path + ".tmp";
+                File.WriteAllText(tmp, json);
+                File.Move(tmp, path, overwrite: true);
+            }
+        }
+    }
     /// <summary>True if <paramref name="titleId"/> is already registered for a different ROM (different CRC).</summary>
     public bool TakenByOther(string titleId, uint crc32) { lock (gate) return entries.TryGetValue(titleId, out var e) && !string.Equals(e.Crc32, crc32.ToString("X8"), StringComparison.OrdinalIgnoreCase); }
 }
