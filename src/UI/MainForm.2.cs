@@ -116,6 +116,7 @@ public sealed partial class MainForm : Form
         ShowPage(gamesPage);
 
         HandleCreated += (_, _) => Theme.DarkTitleBar(this);
+        if (Environment.OSVersion.Platform == PlatformID.Win32NT) HookDpi();
         Theme.DarkScrollbars(list);
         Theme.DarkScrollbars(right);
         Theme.DarkScrollbars(log);
@@ -276,12 +277,15 @@ public sealed partial class MainForm : Form
         }
     }
 
-    protected override void OnDpiChanged(DpiChangedEventArgs e)
+    // Mono's Windows Forms has no DpiChangedEventArgs (a Form overriding OnDpiChanged fails to load there), so
+    // this handles the DpiChanged event, hooked up on Windows alone.
+    private void HookDpi() => DpiChanged += OnDpiChanged;
+
+    private void OnDpiChanged(object? sender, DpiChangedEventArgs e)
     {
         // Cancelling stops Windows Forms from rescaling the controls itself; the window is rebuilt
         // at the new scale instead. The new scale is the DPI over 96, so 144 DPI gives 1.5.
         e.Cancel = true;
-        base.OnDpiChanged(e);
         pendingScale = e.DeviceDpiNew / 96f;
         // While the user is still dragging, the rebuild waits for OnResizeEnd. BeginInvoke runs it
         // after the current message has finished.

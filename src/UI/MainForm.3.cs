@@ -1,25 +1,13 @@
 using System.Diagnostics;
 using System.Drawing.Drawing2D;
+using GBAForge.Client;
 using GBAForge.Core;
 
 namespace GBAForge.UI;
 
 public sealed partial class MainForm : Form
 {
-    // The progress counter in the header; while a countdown runs it also draws
-    // a bar along its bottom edge.
-    readonly Label pillText;
-    readonly Panel pill;
-    double pillProgress; // negative = no countdown
-    readonly Label headline, lead;
-    readonly Btn addButton, buildAll, sendAll, cancel;
-    readonly ListBox list;
-    readonly Label empty, countLabel;
-    readonly TextBox log;
     readonly List<GameItem> items = [];
-    // Whether a job is running; actions that would disturb it check this first.
-    bool busy;
-    readonly ToolTip markTip;
 
     // The tabs built in TopBar, each with the page it shows.
     readonly List<(Tab tab, Func<Control> page)> navTabs = [];
@@ -61,7 +49,7 @@ public sealed partial class MainForm : Form
         (string, Func<Control>)[] defs =
         [
             (Localizer.Translate("Games"), Games),          (Localizer.Translate("Install guide"), Instructions),
-            (Localizer.Translate("On your PS3"), OnPs3),    (Localizer.Translate("Settings"), SettingsPage),
+            (Localizer.Translate("On your PS3"), OnPs3),    (Localizer.Translate("Settings"), () => settingsPage!),
             (Localizer.Translate("Credits"), Credits)
         ];
         foreach (var (label, page) in defs)

@@ -344,7 +344,7 @@ public sealed partial class MainForm : Form
                     // The build works on a copy, so edits made while it runs don't change what is
                     // packed.
                     var job = it.Job.Copy();
-                    var result = await Task.Run(() => launcher.Pack(job, outDir, report, default, ct));
+                    var result = await Task.Run(() => launcher.Pack(job, outDir, report, registry, ct));
                     foreach (var w in result.Warnings)
                     {
                         Activity("▲ " + job.Title.Trim() + ": " + w);
@@ -610,7 +610,7 @@ public sealed partial class MainForm : Form
                     var remove = settings.RemoveUploadedPkg;
                     // The load callback is posted to the UI thread, because the send itself runs
                     // on a worker.
-                    var outcome = await Task.Run(() => Ps3Sender.Send(job, pkg, load => BeginInvoke(new Action(load)), report, default, ct, remove));
+                    var outcome = await Task.Run(() => Ps3Sender.Send(job, pkg, load => BeginInvoke(new Action(load)), report, host, ct, remove));
                     // An edit made during the send means the installed game no longer matches, so
                     // it goes back to Ready.
                     it.Status = it.Job.SameAs(job) ? ItemStatus.OnPs3 : ItemStatus.Ready;
@@ -850,7 +850,7 @@ public sealed partial class MainForm : Form
                 .Max() + flow.Padding.Bottom;
             if (bottom > flow.Height)
             {
-                grown.AddOrUpdate(flow, new Floor(bottom, flow.MinimumSize.Height));
+                grown.Remove(flow); grown.Add(flow, new Floor(bottom, flow.MinimumSize.Height));
                 flow.MinimumSize = new Size(flow.MinimumSize.Width, bottom);
             }
         }

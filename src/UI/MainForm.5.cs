@@ -20,9 +20,8 @@ public sealed partial class MainForm : Form
         using FolderBrowserDialog dlg = new()
         {
             Description = Localizer.Translate("Pick a backup: a dated folder (every game in it) or one game's folder."),
-            UseDescriptionForTitle = true,
             ShowNewFolderButton = false,
-            InitialDirectory = Directory.Exists(backups) ? backups : "",
+            SelectedPath = Directory.Exists(backups) ? backups : "",
         };
         if (dlg.ShowDialog(this) != DialogResult.OK) return;
         string folder = dlg.SelectedPath;

@@ -19,54 +19,75 @@ public sealed partial class MainForm : Form
     // Settings.Language straight from the store.
     public new string Language => settings.Language;
 
-    private readonly Label pillText;
-    private readonly Panel pill;
+    private readonly Label pillText = Theme.Text("", Theme.Small, Theme.Ink2);
+    private readonly Panel pill = new() { Height = Theme.ScaleInt(34) };
     private Color pillDot = Theme.Clay;
     private double pillProgress;
-    private readonly Label headline;
-    private readonly Label lead;
-    private readonly Btn addButton, buildAll, sendAll, cancel;
-    private readonly ListBox list;
-    private readonly Label empty, countLabel;
-    private readonly Field output, Ps3Address;
-    private readonly Label ps3Note;
-    private readonly TextBox log;
+    private readonly Label headline = Theme.Text("", Theme.H1, Theme.Ink);
+    private readonly Label lead = Theme.Text("", Theme.Body, Theme.Slate);
+    private readonly Btn addButton = new(Translate("Add games"), Btn.Kind.Primary, true) { Margin = new Padding(0) },
+        buildAll = new(Translate("Build all"), Btn.Kind.Primary), sendAll = new(Translate("Send all to PS3")),
+        cancel = new(Translate("Stop"), Btn.Kind.Danger) { Visible = false };
+    private readonly ListBox list = new()
+    {
+        Dock = DockStyle.Fill, DrawMode = DrawMode.OwnerDrawFixed, ItemHeight = Theme.ScaleInt(64), BorderStyle = BorderStyle.None,
+        IntegralHeight = false, BackColor = Theme.Paper, ForeColor = Theme.Ink,
+    };
+    private readonly Label empty = new()
+    {
+        Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleCenter, Font = Theme.Body, ForeColor = Theme.Faint, Cursor = Cursors.Hand,
+        Text = Translate("Drop your ROMs here (.gba, .gb, .gbc, .mb), or click to add games."),
+    }, countLabel = Theme.Text("", Theme.Small, Theme.Faint);
+    private readonly Field output = new(560), Ps3Address = new(220);
+    private readonly Label ps3Note = Para(Translate("webMAN MOD's FTP server must be on. The PS3 shows its address under Settings → Network Settings → Settings and Connection Status List."), Theme.Faint, Theme.Small);
+    private readonly TextBox log = new()
+    {
+        Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, BorderStyle = BorderStyle.None,
+        BackColor = Theme.LogBg, ForeColor = Theme.Slate, Font = Theme.Small,
+    };
     private int hoverIndex = -1;
 
-    private readonly Panel right;
-    private readonly FlowLayoutPanel sections;
-    private readonly Columns detail;
+    private readonly Panel right = new() { Dock = DockStyle.Fill, AutoScroll = true, BackColor = Theme.Page };
+    private readonly FlowLayoutPanel sections = Col();
+    private readonly Columns detail = new(Theme.ScaleInt(20));
     private Control startBlock = null!;
-    private readonly Label sendHint, pickHint, romFile;
-    private readonly Dictionary<string, Label> facts;
-    private readonly ToolTip kindTip;
+    private readonly Label sendHint = Para("", Theme.Faint, Theme.Small, 360),
+        pickHint = Para(Translate("Pick a game on the left to set its title, ID, art and options."), Theme.Slate),
+        romFile = Theme.Text("", Theme.Bold, Theme.Ink);
+    private readonly Dictionary<string, Label> facts = new();
+    private readonly ToolTip kindTip = new();
     /// <summary>
     /// At most three holders at a time; a fourth waits until one releases.
     /// </summary>
     private readonly SemaphoreSlim thumbGate = new(3);
-    private readonly Label romWarn;
-    private readonly Field titleField;
-    private readonly Label titleNote;
-    private readonly Field idField;
-    private readonly Label idNote, icon0Note, pic1Note, musicNote;
-    private readonly PictureBox icon0, PicPictureBox;
-    private readonly Choice scale, filter, buttons, resume, rtc;
-    private readonly Btn saveType;
+    private readonly Label romWarn = Para("", Theme.Wait, Theme.Small, 360);
+    private readonly Field titleField = new(360);
+    private readonly Label titleNote = Para("", Theme.Faint, Theme.Small, 360);
+    private readonly Field idField = new(130);
+    private readonly Label idNote = Para("", Theme.Faint, Theme.Small, 360), icon0Note = Para("", Theme.Faint, Theme.Small, 360),
+        pic1Note = Para("", Theme.Faint, Theme.Small, 360), musicNote = Para("", Theme.Faint, Theme.Small, 360);
+    private readonly PictureBox icon0 = new() { Size = new Size(Theme.ScaleInt(240), Theme.ScaleInt(132)), SizeMode = PictureBoxSizeMode.Zoom, BackColor = Theme.Sunk },
+        PicPictureBox = new() { Size = new Size(Theme.ScaleInt(240), Theme.ScaleInt(135)), SizeMode = PictureBoxSizeMode.Zoom, BackColor = Theme.Sunk };
+    private readonly Choice scale = new(Translate("Fit"), Translate("Whole steps"), Translate("Stretch")),
+        filter = new(Translate("Sharp"), Translate("Smooth"), Translate("LCD"), Translate("CRT")),
+        buttons = new(Translate("PlayStation"), Translate("Nintendo")),
+        resume = new(Translate("Ask"), Translate("Always"), Translate("Off")),
+        rtc = new(Translate("Automatic"), Translate("On"), Translate("Off"));
+    private readonly Btn saveType = new("", Btn.Kind.Normal, true) { Margin = new Padding(0) };
     private Control[] cartRows = null!;
-    private readonly Label saveTypeNote;
-    private readonly Toggle blend;
-    private readonly Btn buildOne, sendOne;
-    private readonly List<Control> gameOnly;
-    private readonly List<GameItem> items;
-    private readonly TitleRegistry registry;
+    private readonly Label saveTypeNote = Para("", Theme.Faint, Theme.Small, 360);
+    private readonly Toggle blend = new();
+    private readonly Btn buildOne = new(Translate("Build PKG"), Btn.Kind.Primary) { Margin = new Padding(0) }, sendOne = new(Translate("Send to PS3"));
+    private readonly List<Control> gameOnly = new();
+    private readonly TitleRegistry registry = new(TitleRegistry.DefaultPath());
     private readonly Settings settings;
-    private readonly System.Windows.Forms.Timer artTimer;
+    private readonly System.Windows.Forms.Timer artTimer = new() { Interval = 350 };
     private LauncherBundle launcher;
     private GameItem? current;
     private bool loading, busy, relisting, sendingAfterBuild, closeWhenDone;
     private int addingNow;
     private int modal;
-    private readonly ToolTip markTip;
+    private readonly ToolTip markTip = new();
     private CancellationTokenSource? jobCts;
     /// <summary>
     /// Entries that differ only in letter case count as one.
@@ -79,15 +100,16 @@ public sealed partial class MainForm : Form
     private bool testing;
     private readonly List<Toast> toasts = new();
 
-    private readonly Panel gamesPage;
+    private readonly Panel gamesPage = new() { Dock = DockStyle.Fill, BackColor = Theme.Page };
     private Control? guidePage, settingsPage, creditsPage, ps3Page;
-    private readonly List<(Tab tab, Func<Control> Page)> navTabs;
     private const int PageW = 860;
 
-    private readonly Toggle autoSend, removePkg;
-    private readonly Choice defScale, defFilter, defButtons;
-    private readonly Toggle defBlend;
-    private readonly Choice defResume;
+    private readonly Toggle autoSend = new(), removePkg = new();
+    private readonly Choice defScale = new(Translate("Fit"), Translate("Whole steps"), Translate("Stretch")),
+        defFilter = new(Translate("Sharp"), Translate("Smooth"), Translate("LCD"), Translate("CRT")),
+        defButtons = new(Translate("PlayStation"), Translate("Nintendo"));
+    private readonly Toggle defBlend = new();
+    private readonly Choice defResume = new(Translate("Ask"), Translate("Always"), Translate("Off"));
     private bool loadingDefaults;
 
     private FlowLayoutPanel ps3Rows;
