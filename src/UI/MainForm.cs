@@ -51,7 +51,7 @@ public sealed partial class MainForm : Form
     private readonly FlowLayoutPanel sections = Col();
     private readonly Columns detail = new(Theme.ScaleInt(20));
     private Control startBlock = null!;
-    private readonly Label sendHint = Para("", Theme.Faint, Theme.Small, 360),
+    private readonly Label sendHint = Para("", Theme.Faint, Theme.Small, 350),
         pickHint = Para(Translate("Pick a game on the left to set its title, ID, art and options."), Theme.Slate),
         romFile = Theme.Text("", Theme.Bold, Theme.Ink);
     private readonly Dictionary<string, Label> facts = new();
@@ -60,12 +60,12 @@ public sealed partial class MainForm : Form
     /// At most three holders at a time; a fourth waits until one releases.
     /// </summary>
     private readonly SemaphoreSlim thumbGate = new(3);
-    private readonly Label romWarn = Para("", Theme.Wait, Theme.Small, 360);
-    private readonly Field titleField = new(360);
-    private readonly Label titleNote = Para("", Theme.Faint, Theme.Small, 360);
+    private readonly Label romWarn = Para("", Theme.Wait, Theme.Small, 350);
+    private readonly Field titleField = new(350);
+    private readonly Label titleNote = Para("", Theme.Faint, Theme.Small, 350);
     private readonly Field idField = new(130);
-    private readonly Label idNote = Para("", Theme.Faint, Theme.Small, 360), icon0Note = Para("", Theme.Faint, Theme.Small, 360),
-        pic1Note = Para("", Theme.Faint, Theme.Small, 360), musicNote = Para("", Theme.Faint, Theme.Small, 360);
+    private readonly Label idNote = Para("", Theme.Faint, Theme.Small, 350), icon0Note = Para("", Theme.Faint, Theme.Small, 350),
+        pic1Note = Para("", Theme.Faint, Theme.Small, 350), musicNote = Para("", Theme.Faint, Theme.Small, 350);
     private readonly PictureBox icon0 = new() { Size = new Size(Theme.ScaleInt(240), Theme.ScaleInt(132)), SizeMode = PictureBoxSizeMode.Zoom, BackColor = Theme.Sunk },
         PicPictureBox = new() { Size = new Size(Theme.ScaleInt(240), Theme.ScaleInt(135)), SizeMode = PictureBoxSizeMode.Zoom, BackColor = Theme.Sunk };
     private readonly Choice scale = new(Translate("Fit"), Translate("Whole steps"), Translate("Stretch")),
@@ -75,7 +75,7 @@ public sealed partial class MainForm : Form
         rtc = new(Translate("Automatic"), Translate("On"), Translate("Off"));
     private readonly Btn saveType = new("", Btn.Kind.Normal, true) { Margin = new Padding(0) };
     private Control[] cartRows = null!;
-    private readonly Label saveTypeNote = Para("", Theme.Faint, Theme.Small, 360);
+    private readonly Label saveTypeNote = Para("", Theme.Faint, Theme.Small, 350);
     private readonly Toggle blend = new();
     private readonly Btn buildOne = new(Translate("Build PKG"), Btn.Kind.Primary) { Margin = new Padding(0) }, sendOne = new(Translate("Send to PS3"));
     private readonly List<Control> gameOnly = new();
