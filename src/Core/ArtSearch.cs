@@ -21,9 +21,9 @@ public sealed record DatGame(string Name, uint Crc32, string Serial);
 /// </summary>
 public static partial class ArtSearch
 {
-    public static string DatBase = "https://raw.githubusercontent.com/libretro/libretro-database/master/metadat/no-intro/";
-    public static string ThumbBase = "https://thumbnails.libretro.com/";
-    public static string GridBase = "https://www.steamgriddb.com/api/v2/";
+    public static string DatBase = Environment.GetEnvironmentVariable("GBAFORGE_DAT_BASE") ?? "https://raw.githubusercontent.com/libretro/libretro-database/master/metadat/no-intro/";
+    public static string ThumbBase = Environment.GetEnvironmentVariable("GBAFORGE_THUMB_BASE") ?? "https://thumbnails.libretro.com/";
+    public static string GridBase = Environment.GetEnvironmentVariable("GBAFORGE_GRID_BASE") ?? "https://www.steamgriddb.com/api/v2/";
 
     static readonly Lazy<HttpClient> http = new(() => new HttpClient
     {
