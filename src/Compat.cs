@@ -21,7 +21,7 @@ namespace System.Text.RegularExpressions
         /// <summary>The Regex of <paramref name="type"/>'s method <paramref name="method"/>, from its attribute, made once.</summary>
         public static Regex Get(Type type, string method) => made.GetOrAdd((type, method), key =>
         {
-            var a = key.Item1.GetMethod(key.Item2, BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public)!
+            var a = key.Item1.GetMethod(key.Item2, BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public, null, Type.EmptyTypes, null)!
                 .GetCustomAttribute<GeneratedRegexAttribute>()!;
             return new Regex(a.Pattern, a.Options | RegexOptions.Compiled);
         });

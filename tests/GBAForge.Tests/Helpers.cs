@@ -92,6 +92,8 @@ public sealed class Ps3Stand : IDisposable
         server.BeginErrorReadLine();
         server.BeginOutputReadLine();
         Make.WaitForPort(21);
+        Thread.Sleep(300);
+        if (server.HasExited) throw new InvalidOperationException("the PS3 stand-in didn't start: is port 21 taken?");
     }
 
     public void Dispose()
