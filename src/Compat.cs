@@ -25,7 +25,10 @@ namespace System.Text.RegularExpressions
                 .GetCustomAttribute<GeneratedRegexAttribute>()!;
             return new Regex(a.Pattern, a.Options | RegexOptions.Compiled);
         });
+    }
 
+    internal static class MatchCollections
+    {
         public static IEnumerable<TResult> Select<TResult>(this MatchCollection matches, Func<Match, TResult> selector) =>
             matches.Cast<Match>().Select(selector);
     }
