@@ -277,12 +277,14 @@ public sealed partial class MainForm : Form
         }
     }
 
-    // Mono's Windows Forms has no DpiChangedEventArgs (a Form overriding OnDpiChanged fails to load there), so
-    // this handles the DpiChanged event, hooked up on Windows alone.
+    // Mono's Windows Forms has no DpiChangedEventArgs (a Form overriding OnDpiChanged fails to load there, and so
+    // does a stack trace through a member naming it), so this handles the DpiChanged event, hooked up on Windows
+    // alone, and takes its arguments as EventArgs.
     private void HookDpi() => DpiChanged += OnDpiChanged;
 
-    private void OnDpiChanged(object? sender, DpiChangedEventArgs e)
+    private void OnDpiChanged(object? sender, EventArgs args)
     {
+        var e = (DpiChangedEventArgs)args;
         // Cancelling stops Windows Forms from rescaling the controls itself; the window is rebuilt
         // at the new scale instead. The new scale is the DPI over 96, so 144 DPI gives 1.5.
         e.Cancel = true;
