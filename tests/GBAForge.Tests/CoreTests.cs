@@ -180,6 +180,11 @@ public class PackTests
         Assert.Equal(new[] { "PARAM.SFO", "USRDIR", "USRDIR/EBOOT.BIN" }, back.Select(e => e.Name));
         Assert.True(back[1].IsDirectory);
         Assert.Equal(new byte[0x60], pkg.AsSpan(0x5F0).ToArray());
+        // The header digest block: h, then the metadata block's 0x30 bytes XORed with the debug keystream K(h).
+        var h = pkg.Skip(0x80).Take(16).ToArray();
+        var k = Enumerable.Range(0, 3).SelectMany(b => SHA1.Create().ComputeHash(h.Take(8).Concat(h.Take(8)).Concat(h.Skip(8))
+            .Concat(h.Skip(8)).Concat(new byte[0x1F]).Append((byte)b).ToArray()).Take(16));
+        Assert.Equal(pkg.Skip(0x110).Take(0x30).Zip(k, (a, b) => (byte)(a ^ b)), pkg.Skip(0x90).Take(0x30));
     }
 
     [Fact]
