@@ -138,4 +138,29 @@ public class WindowTests(Ps3Stand ps3) : IDisposable
         w.Until(() => w.Get<FlowLayoutPanel>("ps3Rows").Controls.Count > 0, "the PS3's games");
         Assert.Contains(w.On(() => All<Label>(w.Get<FlowLayoutPanel>("ps3Rows")).Select(l => l.Text).ToList()), t => t == "Sent Game");
     }
+
+    [Fact]
+    public void APicturesWarningIsShownOnceAndNotAgainAfterAnOptionClick()
+    {
+        w.Add(Make.File(dir, "p.gba", Make.Gba("PICTURE GAME", seed: 401)));
+        var png = Path.Combine(dir, "wide.png");
+        using (var b = new Bitmap(400, 300)) b.Save(png);
+        int Warnings() => w.On(() => w.Get<TextBox>("log").Text.Split('\n').Count(l => l.Contains("different shape")));
+        w.On(() => typeof(MainForm).GetMethod("SetArt", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(w.Form, [true, png]));
+        w.Until(() => Warnings() > 0, "the picture's warning");
+        w.Click(w.Get<Choice>("scale").Controls[2]);
+        Thread.Sleep(1500);
+        Assert.Equal(1, Warnings());
+    }
+
+    [Fact]
+    public void AnUnexpectedErrorOfThePs3TestIsWrittenToTheErrorLog()
+    {
+        var log = ErrorLog.Path_();
+        var before = File.Exists(log) ? File.ReadAllText(log).Length : 0;
+        w.On(() => w.Get<Field>("Ps3Address").Box.Text = "127.0.0.9");
+        w.Click(w.Get<Btn>("ps3Test"));
+        w.Until(() => w.Get<TextBox>("log").Text.Contains("✕"), "the test to fail");
+        Assert.Contains("SocketException", File.ReadAllText(log).Substring(before));
+    }
 }
