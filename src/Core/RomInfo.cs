@@ -209,7 +209,7 @@ public sealed class RomInfo
                 // scan here.
                 if (target + 4 > d.Length) break;
                 var w = Word(target);
-                pc = at;
+                pc = at + 4;
                 if ((w & 0xFFFE0000) == 0x02000000) secondaryLdr++;
                 if ((w & 0xFFFE0000) == 0x08000000) primaryLdr++;
             }

@@ -39,6 +39,13 @@ public class RomTests
         Assert.True(rom.Multiboot);
         Assert.True(rom.Homebrew);
         Assert.Equal("it's a multiboot program", rom.HomebrewWhy);
+        // One pc-relative load of a ROM address, read once, beside a work-RAM word.
+        data = Make.Gba(size: 0x4000);
+        BitConverter.GetBytes(0xE59F0234u).CopyTo(data, 0xC4);
+        BitConverter.GetBytes(0x02000000u).CopyTo(data, 0xC8);
+        BitConverter.GetBytes(0x08000000u).CopyTo(data, 0x300);
+        BitConverter.GetBytes(0x08000000u).CopyTo(data, 0x304);
+        Assert.True(RomInfo.Load(Make.File(dir, "boot.gba", data)).Multiboot);
     }
 
     [Fact]
