@@ -30,7 +30,7 @@ public sealed class TitleRegistry
     // A missing file is an empty registry; entries without a CRC or a title are dropped.
     private static Dictionary<string, Entry> Read(string path) => File.Exists(path)
         ? (JsonSerializer.Deserialize<Dictionary<string, Entry>>(File.ReadAllText(path)) ?? new())
-            .Where(kv => kv.Value is not null && !string.IsNullOrEmpty(kv.Value.Crc32) && kv.Value.Title is not null)
+            .Where(kv => kv.Value is not null && !string.IsNullOrEmpty(kv.Value.Crc32) && !string.IsNullOrEmpty(kv.Value.Title))
             .ToDictionary(kv => kv.Key, kv => kv.Value)
         : new();
 
