@@ -17,16 +17,16 @@ public sealed partial class MainForm : Form
         var bar = new Panel
         {
             Dock = DockStyle.Top, Height = Theme.ScaleInt(58),
-            // No drawn bottom divider: a soft shadow that falls off over a few
-            // pixels reads the same but gentler.
+            // No drawn bottom divider: a soft shadow along the bar's bottom edge
+            // that falls off over a few pixels reads the same but gentler.
             BackColor = Theme.Paper
         };
         bar.Paint += (_, e) =>
         {
             using Brush brush = new LinearGradientBrush(
-                new Point(0, bar.Height), new Point(0, bar.Height + Theme.ScaleInt(7)),
+                new Point(0, bar.Height), new Point(0, bar.Height - Theme.ScaleInt(7) - 1),
                 Color.FromArgb(30, 76, 54, 34), Color.FromArgb(0, 0, 0, 0));
-            e.Graphics.FillRectangle(brush, 0, bar.Height, bar.Width, Theme.ScaleInt(7));
+            e.Graphics.FillRectangle(brush, 0, bar.Height - Theme.ScaleInt(7), bar.Width, Theme.ScaleInt(7));
         };
         var mark = new PictureBox { Size = new Size(Theme.ScaleInt(30), Theme.ScaleInt(30)), BackColor = Theme.Paper, SizeMode = PictureBoxSizeMode.Zoom };
         // A missing resource gives a null stream and leaves the mark blank; a stream that is not a
@@ -283,7 +283,7 @@ public sealed partial class MainForm : Form
             // clicks.
             Directory.CreateDirectory(folder);
             // The quotes keep a path with spaces as one argument to Explorer.
-            Process.Start(new ProcessStartInfo("explorer.exe", $"\"{folder}\"") { UseShellExecute = true });
+            Process.Start(new ProcessStartInfo("explorer.exe", $"\"{folder}\"") { UseShellExecute = true })?.Dispose();
         }
         // explorer.exe itself refusing to start says nothing worth a stack trace.
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException
