@@ -9,7 +9,7 @@ namespace GBAForge.Core;
 /// "gbaforge-errors.log" beside the title registry, or in the temp folder when that can't be found.
 public static class ErrorLog
 {
-    public static string Path_()
+    public static string FilePath()
     {
         try
         {
@@ -43,7 +43,7 @@ public static class ErrorLog
     /// crosses 512 KiB. Returns the path written so the caller can say so.
     public static string Write(string where, Exception e)
     {
-        string dest = Path_();
+        string dest = FilePath();
         try
         {
             lock (gate)

@@ -54,8 +54,8 @@ public static partial class Ps3Games
                 await ftp.Size(game + "/USRDIR/gbaforge.ini.gbaforge-new") <= 0) continue;
             // The first value says whether the folder exists. The second says whether its ini
             // carries the stamp.
-            var (stamped, ours, crc, title) = await Ps3Sender.Installed(ftp, game, ct);
-            if (!(stamped && ours)) continue;
+            var (present, ours, crc, title) = await Ps3Sender.Installed(ftp, game, ct);
+            if (!(present && ours)) continue;
             var hasSaves = await ftp.Size(game + "/USRDIR/saves/rom.sav") > 0;
             // A game whose ini has no title is listed under its title ID.
             found.Add(new InstalledGame(ids[i], title.Length > 0 ? title : ids[i], crc, hasSaves));
@@ -104,8 +104,8 @@ public static partial class Ps3Games
                 var g = games[i];
                 // Example: the 3rd of 4 games reports 0.3 + 0.7 × 2/4 = 0.65.
                 progress?.Invoke(g.Title, 0.3 + 0.7 * i / Math.Max(1, games.Count));
-                var (stamped, ours, crc, _) = await Ps3Sender.Installed(ftp, Root + "/" + g.TitleId, ct);
-                if (!stamped || !ours) continue;
+                var (present, ours, crc, _) = await Ps3Sender.Installed(ftp, Root + "/" + g.TitleId, ct);
+                if (!present || !ours) continue;
                 // A listed game with an empty crc32 is backed up on its title ID alone.
                 if (g.Crc32.Length > 0 && !crc.Equals(g.Crc32, StringComparison.OrdinalIgnoreCase)) continue;   // not this game on this PS3
                 var saves = Root + "/" + g.TitleId + "/USRDIR/saves";
@@ -300,9 +300,9 @@ public static partial class Ps3Games
         using var ftp = new Ps3Ftp(host);
         await ftp.Connect(ct);
         var game = Root + "/" + titleId;
-        var (stamped, ours, crc, _) = await Ps3Sender.Installed(ftp, game, ct);
+        var (present, ours, crc, _) = await Ps3Sender.Installed(ftp, game, ct);
         // A title ID with no folder on the PS3 is nothing to remove and returns quietly.
-        if (!stamped) return;
+        if (!present) return;
         if (!ours)
             throw new Ps3Exception(Localizer.Translate("{0} on the PS3 isn't a game made by GBA Forge for PS3, so it's " +
                                        "left as it is.", titleId));

@@ -183,24 +183,24 @@ public sealed class RomInfo
         // right 6 sign-extends the 24-bit field and multiplies it by 4, so a field of 6 gives 24.
         // An offset of zero or less, or of 28, rules multiboot out; 24 falls through to the scan;
         // any other value makes the file multiboot.
-        var first = Word(0xC0);
+        var word = Word(0xC0);
         // A branch at 0xC0 settles most cases.
-        if ((first & 0x0F000000) == 0x0A000000) { var o = (int)(first << 8) >> 6; if (o <= 0 || o == 28) return false; if (o != 24) return true; }
+        if ((word & 0x0F000000) == 0x0A000000) { var o = (int)(word << 8) >> 6; if (o <= 0 || o == 28) return false; if (o != 24) return true; }
         // After each read, at holds the address of the word just taken, 4 behind pc. A pc-relative
         // load is measured from that address.
         long pc = 0xC4, at = 0xC0;
-        int primaryHs = 0, secondaryHs = 0, primaryLdr = 0, secondaryLdr = 0;
+        int ramWords = 0, romWords = 0, romLoads = 0, ramLoads = 0;
         // At most 128 words are examined, and reading past the end of the data stops the scan
         // early.
         for (int n = 0; n < 128; n++)
         {
             if (pc + 4 > d.Length) break;
-            first = Word(pc); pc += 4; at += 4;
+            word = Word(pc); pc += 4; at += 4;
             // The mask drops only the low 17 bits, so these count words from 0x02000000 to
             // 0x0201FFFF and from 0x08000000 to 0x0801FFFF.
-            if ((first & 0xFFFE0000) == 0x02000000) primaryHs++;
-            if ((first & 0xFFFE0000) == 0x08000000) secondaryHs++;
-            if (LdrFromPc(first, out var disp, out var sub))
+            if ((word & 0xFFFE0000) == 0x02000000) ramWords++;
+            if ((word & 0xFFFE0000) == 0x08000000) romWords++;
+            if (LdrFromPc(word, out var disp, out var sub))
             {
                 // The displacement is taken from the instruction's address plus 8 and wrapped to
                 // 32 bits. A load at 0xC8 with +0x10 reads the word at 0xE0.
@@ -210,14 +210,14 @@ public sealed class RomInfo
                 if (target + 4 > d.Length) break;
                 var w = Word(target);
                 pc = at + 4;
-                if ((w & 0xFFFE0000) == 0x02000000) secondaryLdr++;
-                if ((w & 0xFFFE0000) == 0x08000000) primaryLdr++;
+                if ((w & 0xFFFE0000) == 0x02000000) ramLoads++;
+                if ((w & 0xFFFE0000) == 0x08000000) romLoads++;
             }
         }
         // Two or more hits in the 0x08 range rule multiboot out, whichever counters they came
         // from. Otherwise, any hit in the 0x02 range makes the file multiboot.
-        if (primaryLdr + secondaryHs >= 2) return false;
-        return secondaryLdr + primaryHs > 0;
+        if (romLoads + romWords >= 2) return false;
+        return ramLoads + ramWords > 0;
     }
 
     // A pc-relative load as the boot code reaches the ROM: ldr rd,[pc,#+imm] or ldr rd,[pc,#-imm].

@@ -36,7 +36,7 @@ public sealed class Settings
     /// settings.json always sits in the registry's folder. DefaultPath may create that folder, so
     /// the path is worked out once and cached.
     /// </summary>
-    public static string Path_() => path ??= System.IO.Path.Combine(
+    public static string FilePath() => path ??= System.IO.Path.Combine(
         System.IO.Path.GetDirectoryName(TitleRegistry.DefaultPath())!, "settings.json");
 
     public static Settings Load()
@@ -44,8 +44,8 @@ public sealed class Settings
         try
         {
             // A file holding only null deserializes to null, which also gives the defaults.
-            if (File.Exists(Path_()))
-                return JsonSerializer.Deserialize<Settings>(File.ReadAllText(Path_())) ?? new Settings();
+            if (File.Exists(FilePath()))
+                return JsonSerializer.Deserialize<Settings>(File.ReadAllText(FilePath())) ?? new Settings();
         }
         catch (JsonException e)
         {
@@ -53,7 +53,7 @@ public sealed class Settings
             ErrorLog.Write("reading settings.json (the defaults are used; the old file is settings.json.bad)", e);
             // If the copy fails, the defaults are still returned, and the next Save overwrites the
             // unreadable file.
-            try { File.Copy(Path_(), Path_() + ".bad", overwrite: true); } catch { }
+            try { File.Copy(FilePath(), FilePath() + ".bad", overwrite: true); } catch { }
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException)
         {
@@ -68,11 +68,11 @@ public sealed class Settings
         try
         {
             // Write then swap, so a crash mid-write can't leave a truncated settings.json.
-            string tmp = Path_() + ".tmp";
+            string tmp = FilePath() + ".tmp";
             // The temp file sits in the target's folder, so the move is a rename within one
             // folder. If Move throws, settings.json is left as it was.
             File.WriteAllText(tmp, JsonSerializer.Serialize(this, new JsonSerializerOptions { WriteIndented = true }));
-            File.Move(tmp, Path_(), overwrite: true);
+            File.Move(tmp, FilePath(), overwrite: true);
             return true;
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException or NotSupportedException)

@@ -99,5 +99,5 @@ public sealed partial class MainForm : Form
 
     void OnCancelClick(object? sender, EventArgs e) => CancelJob();
 
-    void OnRefreshClick(object? sender, EventArgs e) => Refresh_();
+    void OnRefreshClick(object? sender, EventArgs e) => RefreshView();
 }

@@ -90,7 +90,7 @@ public sealed partial class MainForm : Form
 
         // Read on the UI thread, which owns the controls.
         var iconBox = icon0.ClientSize;
-        var picBox = PicPictureBox.ClientSize;
+        var picBox = pic1.ClientSize;
 
         // Both boxes render one after the other on a single worker.
         Preview ico, p1;
@@ -128,7 +128,7 @@ public sealed partial class MainForm : Form
         // The non-short-circuit | makes both boxes update even when the icon call already returned
         // true; with || the background box would keep its old image and note.
         if (Show(icon0, icon0Note, iconPath, ico, () => it.Job.Icon0Path, v => it.Job.Icon0Path = v)
-            | Show(PicPictureBox, pic1Note, picPath, p1, () => it.Job.Pic1Path, v => it.Job.Pic1Path = v))
+            | Show(pic1, pic1Note, picPath, p1, () => it.Job.Pic1Path, v => it.Job.Pic1Path = v))
         {
             Edited(false);
             MakeThumb(it);
@@ -248,7 +248,7 @@ public sealed partial class MainForm : Form
             }
         }
 
-        Refresh_();
+        RefreshView();
         Toast(Localizer.Translate("These options are now set for all {0} games.", items.Count), ok: true);
     }
 
@@ -291,7 +291,7 @@ public sealed partial class MainForm : Form
             return;
         }
 
-        Refresh_();
+        RefreshView();
 
         // A game that can't build is marked so and stays that way, so skip it here instead of
         // failing it all over again every pass.
@@ -315,7 +315,7 @@ public sealed partial class MainForm : Form
         var own = jobCts is null;
         jobCts ??= new CancellationTokenSource();
         var ct = jobCts.Token;
-        Refresh_();
+        RefreshView();
 
         var sw = Stopwatch.StartNew();
         var done = 0;
@@ -336,7 +336,7 @@ public sealed partial class MainForm : Form
                 var report = new Progress<double>(f =>
                 {
                     it.Progress = f;
-                    Refresh_();
+                    RefreshView();
                 });
 
                 try
@@ -392,7 +392,7 @@ public sealed partial class MainForm : Form
             {
                 EndJob();
             }
-            Refresh_();
+            RefreshView();
 
             // A change of monitor scale that came in while busy is applied now.
             if (pendingScale > 0)
@@ -433,7 +433,7 @@ public sealed partial class MainForm : Form
 
         // With auto-send on, the games that built go straight to the PS3, unless this build is
         // already part of a send.
-        if (settings.AutoSend && !sendingAfterBuild && Ps3Address.Box.Text.Trim().Length > 0)
+        if (settings.AutoSend && !sendingAfterBuild && ps3Address.Box.Text.Trim().Length > 0)
         {
             var sendList = todo.Where(i => i.Status == ItemStatus.Built).ToList();
             if (sendList.Count > 0)
@@ -447,7 +447,7 @@ public sealed partial class MainForm : Form
     // points at a PS3 (it has a /dev_hdd0/game folder) and not at something else on the network.
     private async Task TestPs3()
     {
-        var host = Ps3Address.Box.Text.Trim();
+        var host = ps3Address.Box.Text.Trim();
         // This keeps a second click from starting another test while the first one runs.
         if (testing)
         {
@@ -511,7 +511,7 @@ public sealed partial class MainForm : Form
             }
         }
 
-        Refresh_();
+        RefreshView();
     }
 
     // Sends the given games to the PS3, one after another, each on its own progress bar. Broken ones
@@ -524,7 +524,7 @@ public sealed partial class MainForm : Form
             return;
         }
 
-        var host = Ps3Address.Box.Text.Trim();
+        var host = ps3Address.Box.Text.Trim();
         if (host.Length == 0)
         {
             Toast(Localizer.Translate("Type your PS3's IP address in Settings first."), ok: false);
@@ -586,7 +586,7 @@ public sealed partial class MainForm : Form
             }
 
             busy = true;
-            Refresh_();
+            RefreshView();
 
             for (var k = 0; k < batch.Count && !ct.IsCancellationRequested; k++)
             {
@@ -598,7 +598,7 @@ public sealed partial class MainForm : Form
                 var report = new Progress<(string, double)>(p =>
                 {
                     it.Progress = p.Item2;
-                    Refresh_();
+                    RefreshView();
                 });
 
                 try
@@ -660,7 +660,7 @@ public sealed partial class MainForm : Form
 
             busy = false;
             EndJob();
-            Refresh_();
+            RefreshView();
 
             // A change of monitor scale that came in while busy is applied now.
             if (pendingScale > 0)
@@ -717,7 +717,7 @@ public sealed partial class MainForm : Form
         // The build/send was stopped to get this window shut; now the window can go.
         if (closeWhenDone && !IsDisposed)
         {
-            // Closing is posted rather than done here, so the job's own finally and Refresh_
+            // Closing is posted rather than done here, so the job's own finally and RefreshView
             // finish first.
             BeginInvoke(Close);
         }

@@ -131,8 +131,8 @@ public sealed partial class MainForm : Form
         hero.Controls.Add(acts);
         hero.Resize += (_, _) => PlaceActions();
         // Lay the band out again whenever the actions or the text change size.
-        foreach (Control c in (Control[])[acts, headline, lead]) c.SizeChanged += (_, _) => RealHeroLayout();
-        RealHeroLayout();
+        foreach (Control c in (Control[])[acts, headline, lead]) c.SizeChanged += (_, _) => LayoutHero();
+        LayoutHero();
         // The controls inside show the hero's own background through them.
         foreach (Control c in hero.Controls) c.BackColor = Color.Transparent;
         return hero;
@@ -212,7 +212,7 @@ public sealed partial class MainForm : Form
             foreach (var i in items) Forget(i);
             items.Clear();
             Pick(null);
-            Refresh_();
+            RefreshView();
         };
         actions.Controls.Add(addButton);
         actions.Controls.Add(clear);

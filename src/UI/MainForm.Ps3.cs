@@ -11,7 +11,7 @@ public sealed partial class MainForm : Form
 
     private async Task RestoreSaves()
     {
-        string host = Ps3Address.Box.Text.Trim();
+        string host = ps3Address.Box.Text.Trim();
         if (ps3Working) { Toast(Localizer.Translate("Wait for the PS3 to finish what it's doing on the PS3 page first."), false); return; }
         if (busy) { Toast(Localizer.Translate("Wait for the build or send to finish first."), false); return; }
         if (host.Length == 0) { Toast(Localizer.Translate("Type your PS3's IP address in Settings first."), false); return; }
@@ -26,7 +26,7 @@ public sealed partial class MainForm : Form
         if (dlg.ShowDialog(this) != DialogResult.OK) return;
         string folder = dlg.SelectedPath;
 
-        List<(string File, string Id, string Suffix)> inBackup;
+        List<(string Folder, string TitleId, string Crc32)> inBackup;
         try { inBackup = Ps3Games.BackupGames(folder); }
         catch (Exception x) when (x is IOException or UnauthorizedAccessException)
         {
@@ -48,7 +48,7 @@ public sealed partial class MainForm : Form
         {
             // Only the games that are both on the PS3 and in this backup get their saves back.
             List<InstalledGame> games = await Task.Run(() => Ps3Games.List(host));
-            List<InstalledGame> onPs3 = games.Where(g => inBackup.Any(b => b.Id == g.TitleId)).ToList();
+            List<InstalledGame> onPs3 = games.Where(g => inBackup.Any(b => b.TitleId == g.TitleId)).ToList();
             if (onPs3.Count == 0)
             {
                 string none = Localizer.Translate("None of the games in that backup are on the PS3.");
@@ -95,7 +95,7 @@ public sealed partial class MainForm : Form
 
     private async Task ReadPs3()
     {
-        string host = Ps3Address.Box.Text.Trim();
+        string host = ps3Address.Box.Text.Trim();
         if (ps3Working || ps3Rows == null || ps3Status == null || ps3Read == null) return;
         if (busy) { Toast(Localizer.Translate("Wait for the build or send to finish first."), false); return; }
         if (host.Length == 0)
@@ -200,7 +200,7 @@ public sealed partial class MainForm : Form
     {
         string host = listedHost;
         if (ps3Working || busy || host.Length == 0) return; // nothing's been read from this PS3 yet
-        if (!string.Equals(Ps3Address.Box.Text.Trim(), host, StringComparison.OrdinalIgnoreCase))
+        if (!string.Equals(ps3Address.Box.Text.Trim(), host, StringComparison.OrdinalIgnoreCase))
         {
             Toast(Localizer.Translate("The PS3's IP address changed since the PS3 was read. Read the PS3 again first."), false);
             return;
@@ -228,7 +228,7 @@ public sealed partial class MainForm : Form
             // The copy made here is still here, just no longer on the PS3.
             foreach (GameItem i in items.Where(i => i.Job.TitleId == g.TitleId && i.Status == ItemStatus.OnPs3))
                 i.Status = ItemStatus.Built;
-            Refresh_();
+            RefreshView();
         }
         catch (Exception x)
         {
@@ -251,7 +251,7 @@ public sealed partial class MainForm : Form
     {
         (Panel p, Columns c) = Page(Localizer.Translate("Credits"),
             Localizer.Translate("GBA Forge for PS3 {0}, with the PS3 launcher {1}. Free software: no games, BIOS files or box art are included.",
-                ver, launcherVersionText()));
+                ver, LauncherVersionText()));
 
         FlowLayoutPanel made = Col();
         made.Controls.Add(Rows([
@@ -301,7 +301,7 @@ public sealed partial class MainForm : Form
         return p;
     }
 
-    private string launcherVersionText() => launcher is null ? Localizer.Translate("(missing)") : launcher.Version;
+    private string LauncherVersionText() => launcher is null ? Localizer.Translate("(missing)") : launcher.Version;
 
     private void OnFormClosing(object? a, FormClosingEventArgs e)
     {
@@ -328,11 +328,11 @@ public sealed partial class MainForm : Form
         (settings.WindowX, settings.WindowY, settings.WindowW, settings.WindowH) = (b.X, b.Y, b.Width, b.Height);
         settings.Maximized = WindowState == FormWindowState.Maximized;
         settings.OutputFolder = output.Box.Text.Trim();
-        settings.Ps3Address = Ps3Address.Box.Text.Trim();
+        settings.Ps3Address = ps3Address.Box.Text.Trim();
         if (!settings.Save() && Relaunch == null)
             Theme.Ask(null, Localizer.Translate(
                     "Your settings couldn't be saved to {0}, so they'll be back to how they were next time. The details are in {1}.",
-                    Settings.Path_(), ErrorLog.Path_()),
+                    Settings.FilePath(), ErrorLog.FilePath()),
                 "GBA Forge for PS3", MessageBoxButtons.OK, MessageBoxIcon.Warning);
     }
 

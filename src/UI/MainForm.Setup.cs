@@ -82,11 +82,11 @@ public sealed partial class MainForm : Form
             settings.WindowH = bounds.Height;
             settings.Maximized = WindowState == FormWindowState.Maximized;
             settings.OutputFolder = output.Box.Text.Trim();
-            settings.Ps3Address = Ps3Address.Box.Text.Trim();
+            settings.Ps3Address = ps3Address.Box.Text.Trim();
             if (!settings.Save() && Relaunch == null)
                 Theme.Ask(null,
                     Localizer.Translate("Your settings couldn't be saved to {0}, so they'll be back to how they were next time. The details are in {1}.",
-                        Settings.Path_(), ErrorLog.Path_()),
+                        Settings.FilePath(), ErrorLog.FilePath()),
                     "GBA Forge for PS3", MessageBoxButtons.OK, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button1);
         };
         FormClosed += (_, _) =>
@@ -181,7 +181,7 @@ public sealed partial class MainForm : Form
         idField.Box.CharacterCasing = CharacterCasing.Upper;
         Theme.LeftToRight(idField.Box);
         Theme.LeftToRight(output.Box);
-        Theme.LeftToRight(Ps3Address.Box);
+        Theme.LeftToRight(ps3Address.Box);
         Theme.AutoDirection(titleField.Box);
         idField.Box.MaxLength = 9;
         idField.Box.TextChanged += (_, _) =>
@@ -260,19 +260,19 @@ public sealed partial class MainForm : Form
         cancel.Click += (_, _) => CancelJob();
 
         output.Box.Text = !string.IsNullOrWhiteSpace(settings.OutputFolder) ? settings.OutputFolder : PackJob.DefaultOutputFolder();
-        Ps3Address.Box.Text = settings.Ps3Address ?? "";
-        Ps3Address.Box.TextChanged += (_, _) => Refresh_();
+        ps3Address.Box.Text = settings.Ps3Address ?? "";
+        ps3Address.Box.TextChanged += (_, _) => RefreshView();
 
         Activity(Localizer.Translate("GBA Forge for PS3. App icon: \"Game boy advance\" by Rowan Ellery, Flaticon (flaticon.com)."));
         Pick(null);
-        Refresh_();
+        RefreshView();
         if (carry != null)
         {
             items.AddRange(carry);
             // Thumbnails are made again for carried-over games, since the new window may be at
             // another scale.
             foreach (var item in items) MakeThumb(item);
-            Refresh_();
+            RefreshView();
             if (items.Count > 0) Pick(items[0]);
         }
     }

@@ -38,7 +38,7 @@ public sealed partial class MainForm : Form
         Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleCenter, Font = Theme.Body, ForeColor = Theme.Faint, Cursor = Cursors.Hand,
         Text = Translate("Drop your ROMs here (.gba, .gb, .gbc, .mb), or click to add games."),
     }, countLabel = Theme.Text("", Theme.Small, Theme.Faint);
-    private readonly Field output = new(560), Ps3Address = new(220);
+    private readonly Field output = new(560), ps3Address = new(220);
     private readonly Label ps3Note = Para(Translate("webMAN MOD's FTP server must be on. The PS3 shows its address under Settings → Network Settings → Settings and Connection Status List."), Theme.Faint, Theme.Small);
     private readonly TextBox log = new()
     {
@@ -67,7 +67,7 @@ public sealed partial class MainForm : Form
     private readonly Label idNote = Para("", Theme.Faint, Theme.Small, 350), icon0Note = Para("", Theme.Faint, Theme.Small, 350),
         pic1Note = Para("", Theme.Faint, Theme.Small, 350), musicNote = Para("", Theme.Faint, Theme.Small, 350);
     private readonly PictureBox icon0 = new() { Size = new Size(Theme.ScaleInt(240), Theme.ScaleInt(132)), SizeMode = PictureBoxSizeMode.Zoom, BackColor = Theme.Sunk },
-        PicPictureBox = new() { Size = new Size(Theme.ScaleInt(240), Theme.ScaleInt(135)), SizeMode = PictureBoxSizeMode.Zoom, BackColor = Theme.Sunk };
+        pic1 = new() { Size = new Size(Theme.ScaleInt(240), Theme.ScaleInt(135)), SizeMode = PictureBoxSizeMode.Zoom, BackColor = Theme.Sunk };
     private readonly Choice scale = new(Translate("Fit"), Translate("Whole steps"), Translate("Stretch")),
         filter = new(Translate("Sharp"), Translate("Smooth"), Translate("LCD"), Translate("CRT")),
         buttons = new(Translate("PlayStation"), Translate("Nintendo")),

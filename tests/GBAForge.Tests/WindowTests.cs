@@ -125,7 +125,7 @@ public class WindowTests(Ps3Stand ps3) : IDisposable
     public void SendPutsTheGameOnThePs3AndThePs3PageListsIt()
     {
         w.On(() => w.Get<Field>("output").Box.Text = Path.Combine(dir, "PKG"));
-        w.On(() => w.Get<Field>("Ps3Address").Box.Text = "127.0.0.1");
+        w.On(() => w.Get<Field>("ps3Address").Box.Text = "127.0.0.1");
         w.Add(Make.File(dir, "s.gba", Make.Gba("SENT GAME", seed: 301)));
         var id = w.Items[0].Job.TitleId;
 
@@ -156,9 +156,9 @@ public class WindowTests(Ps3Stand ps3) : IDisposable
     [Fact]
     public void AnUnexpectedErrorOfThePs3TestIsWrittenToTheErrorLog()
     {
-        var log = ErrorLog.Path_();
+        var log = ErrorLog.FilePath();
         var before = File.Exists(log) ? File.ReadAllText(log).Length : 0;
-        w.On(() => w.Get<Field>("Ps3Address").Box.Text = "127.0.0.9");
+        w.On(() => w.Get<Field>("ps3Address").Box.Text = "127.0.0.9");
         w.Click(w.Get<Btn>("ps3Test"));
         w.Until(() => w.Get<TextBox>("log").Text.Contains("✕"), "the test to fail");
         Assert.Contains("SocketException", File.ReadAllText(log).Substring(before));
