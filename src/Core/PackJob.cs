@@ -67,8 +67,8 @@ public static class PackJob
 		{
 			var refused = TitleText.Problem(title);
 			if (refused != null) problems.Add(new(Field.Title, refused));
-			else if (Encoding.UTF8.GetByteCount(title) > 127)
-				problems.Add(new(Field.Title, Localizer.Translate("The title is longer than {0} bytes.", 127)));
+			else if (Encoding.UTF8.GetByteCount(title) > Sfo.TitleMaxBytes)
+				problems.Add(new(Field.Title, Localizer.Translate("The title is longer than {0} bytes.", Sfo.TitleMaxBytes)));
 		}
 
 		if (!TitleIds.IsValid(job.TitleId))

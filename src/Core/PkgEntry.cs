@@ -1,5 +1,3 @@
-using System.Security.Cryptography;
-
 namespace GBAForge.Core;
 
 /// <summary>One entry of a PKG file tree: a directory when <see cref="Data"/> is null, a file otherwise.</summary>

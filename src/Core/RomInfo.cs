@@ -85,7 +85,7 @@ public sealed class RomInfo
 
         // A licensed ROM carries Nintendo's logo at 0x04; some homebrew leaves it blank.
         bool logoBlank = Enumerable.Range(LogoAt, LogoLen).All(i => data[i] == 0), logoOk = data[3] == 0xEA // ARM branch at 0x00, present on every valid ROM
-            && (data[178] == 0x96 || logoBlank);                            // fixed value 0x96 at 0xB2
+            && (data[0xB2] == 0x96 || logoBlank);                            // fixed value 0x96 at 0xB2
         // A blank logo excuses byte 0xB2, but the branch byte at 3 is required either way.
         if (!logoOk) throw new RomException(Localizer.Translate("{0}: bad ROM header (no ARM entry branch, byte 0xB2 isn't 0x96). Not a GBA ROM?", name));
         // The GBA's own BIOS isn't a game, so say so.

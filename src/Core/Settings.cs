@@ -36,8 +36,8 @@ public sealed class Settings
     /// settings.json always sits in the registry's folder. DefaultPath may create that folder, so
     /// the path is worked out once and cached.
     /// </summary>
-    public static string FilePath() => path ??= System.IO.Path.Combine(
-        System.IO.Path.GetDirectoryName(TitleRegistry.DefaultPath())!, "settings.json");
+    public static string FilePath() => path ??= Path.Combine(
+        Path.GetDirectoryName(TitleRegistry.DefaultPath())!, "settings.json");
 
     public static Settings Load()
     {

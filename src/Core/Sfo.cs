@@ -55,7 +55,7 @@ public static class Sfo
                     type = 2;
                     // Any value that isn't an int is cast to string, so any other type throws
                     // InvalidCastException.
-                    size = System.Text.Encoding.UTF8.GetByteCount((string)value!) + 1; // +1 terminating NUL
+                    size = Encoding.UTF8.GetByteCount((string)value!) + 1; // +1 terminating NUL
                     // The slot is the size rounded up to the key's alignment. "01.00" takes 6
                     // bytes in a slot of 8; a nine-character title ID takes 10 bytes in a slot of
                     // 16.

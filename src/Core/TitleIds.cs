@@ -1,5 +1,4 @@
 using System.Text.RegularExpressions;
-using GBAForge;
 using System.Linq;
 
 namespace GBAForge.Core;

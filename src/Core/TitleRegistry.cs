@@ -25,7 +25,7 @@ public sealed class TitleRegistry
         this.path = path;
         // An unreadable registry starts empty; the error is logged.
         try { entries = Read(path); }
-        catch (Exception e) { entries = new(); ErrorLog.Write("reading " + System.IO.Path.GetFileName(path), e); }
+        catch (Exception e) { entries = new(); ErrorLog.Write("reading " + Path.GetFileName(path), e); }
     }
     // A missing file is an empty registry; entries without a CRC or a title are dropped.
     private static Dictionary<string, Entry> Read(string path) => File.Exists(path)

@@ -23,11 +23,11 @@ public sealed partial class MainForm : Form
     internal static string NativeNameOf(string code) =>
         Localizer.All.FirstOrDefault(l => l.Code == code)?.Native ?? Localizer.All[0].Native;
 
-    private sealed record Preview(Image? Image, Exception? Error, Image Fallback);
+    private sealed record Preview(Image? Image, Exception? Error, Image? Fallback);
 
     private sealed record Floor(int Height, int Old);
 
-    // ---- 2. SAVE TYPE, a drop-down with a line of tips rather than a bare combo box. ----
+    // ---- The save type: a drop-down with a line of tips rather than a bare combo box. ----
 
     void ShowSaveTypeMenu(object? sender, EventArgs e)
     {

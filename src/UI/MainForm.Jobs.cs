@@ -359,7 +359,7 @@ public sealed partial class MainForm : Form
                     it.Status = it.Job.SameAs(job) ? ItemStatus.Built : ItemStatus.Ready;
                     done++;
                 }
-                catch (Exception ex) when (ct.IsCancellationRequested)
+                catch (Exception) when (ct.IsCancellationRequested)
                 {
                     // Stopped this one mid-build: leave it ready to build again later.
                     it.Status = ItemStatus.Ready;
@@ -625,7 +625,7 @@ public sealed partial class MainForm : Form
                         Activity("✓ " + Localizer.Translate("{0}: updated on the PS3, saves kept ({1})", job.Title.Trim(), job.TitleId));
                     }
                 }
-                catch (Exception ex) when (ct.IsCancellationRequested)
+                catch (Exception) when (ct.IsCancellationRequested)
                 {
                     // A stopped send still has its PKG on disk, so the game goes back to Built and
                     // can be sent again.

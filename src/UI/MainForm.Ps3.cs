@@ -405,7 +405,7 @@ public sealed partial class MainForm : Form
 
     private void OnScaleChanged(object? a, EventArgs b)
     {
-        ApplyOption(o => o.Scale = new[] { ScaleMode.Fit, ScaleMode.Integer, ScaleMode.Stretch }[scale.Selected]);
+        ApplyOption(o => o.Scale = ScaleOrder[scale.Selected]);
     }
 
     private void OnFilterChanged(object? a, EventArgs b)

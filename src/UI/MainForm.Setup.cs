@@ -194,7 +194,7 @@ public sealed partial class MainForm : Form
         };
 
         // The options use the order Fit, Integer, Stretch rather than casting to ScaleMode.
-        scale.Changed += (_, _) => ApplyOption(o => o.Scale = new[] {ScaleMode.Fit, ScaleMode.Integer, ScaleMode.Stretch}[scale.Selected]);
+        scale.Changed += (_, _) => ApplyOption(o => o.Scale = ScaleOrder[scale.Selected]);
         filter.Changed += (_, _) => ApplyOption(o => o.Filter = (FilterMode)filter.Selected);
         buttons.Changed += (_, _) => ApplyOption(o => o.Layout = (ButtonLayout)buttons.Selected);
         blend.Changed += (_, _) => ApplyOption(o => o.FrameBlend = blend.On);
@@ -325,18 +325,17 @@ public sealed partial class MainForm : Form
         // into 1800×1200, at the same top-left corner.
         var target = new Rectangle(from.X, from.Y, (int)(from.Width * ratio), (int)(from.Height * ratio));
         var keep = items.ToList();
-        var st = settings;
         Relaunch = () =>
         {
             // The new scale is read at the centre of the target rectangle, so it follows the
             // screen that most of the window will land on.
             Theme.SetScale(Theme.ScaleAt(new Point(target.X + target.Width / 2, target.Y + target.Height / 2)));
-            st.WindowX = target.X;
-            st.WindowY = target.Y;
-            st.WindowW = target.Width;
-            st.WindowH = target.Height;
-            st.Maximized = max;
-            return new MainForm(keep, st);
+            settings.WindowX = target.X;
+            settings.WindowY = target.Y;
+            settings.WindowW = target.Width;
+            settings.WindowH = target.Height;
+            settings.Maximized = max;
+            return new MainForm(keep, settings);
         };
         Close();
     }
@@ -355,8 +354,7 @@ public sealed partial class MainForm : Form
         }
         settings.Language = code;
         var keep = items.ToList();
-        var s = settings;
-        Relaunch = () => new MainForm(keep, s);
+        Relaunch = () => new MainForm(keep, settings);
         Close();
     }
 }
