@@ -8,9 +8,9 @@ public sealed partial class MainForm : Form
 {
     internal static int ScaleDip(float v) => Theme.ScaleInt(v);
 
-    private Rectangle MirrorRect(Rectangle x, ref DrawContext a) => Theme.Mirror(a.bounds, x);
+    private Rectangle MirrorRect(Rectangle r, ref DrawContext row) => Theme.Mirror(row.bounds, r);
 
-    TextFormatFlags GetTextFlags(string text, TextFormatFlags f, ref DrawContext a) => Theme.TextFlags(list, text, f);
+    TextFormatFlags GetTextFlags(string text, TextFormatFlags f, ref DrawContext row) => Theme.TextFlags(list, text, f);
 
     /// <summary>
     /// Paths are compared ignoring case.

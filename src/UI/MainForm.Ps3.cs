@@ -303,7 +303,7 @@ public sealed partial class MainForm : Form
 
     private string LauncherVersionText() => launcher is null ? Localizer.Translate("(missing)") : launcher.Version;
 
-    private void OnFormClosing(object? a, FormClosingEventArgs e)
+    private void OnFormClosing(object? sender, FormClosingEventArgs e)
     {
         if (busy && e.CloseReason == CloseReason.UserClosing && Relaunch == null)
         {
@@ -336,61 +336,61 @@ public sealed partial class MainForm : Form
                 "GBA Forge for PS3", MessageBoxButtons.OK, MessageBoxIcon.Warning);
     }
 
-    private void OnFormClosed(object? a, FormClosedEventArgs b)
+    private void OnFormClosed(object? sender, FormClosedEventArgs e)
     {
         kindTip.Dispose();
         markTip.Dispose();
     }
 
-    private void OnLoaded(object? a, EventArgs b)
+    private void OnLoaded(object? sender, EventArgs e)
     {
         Theme.DarkTitleBar(this);
     }
 
-    private async void OnFilesDropped(object? a, DragEventArgs e)
+    private async void OnFilesDropped(object? sender, DragEventArgs e)
     {
         await AddRoms(Files(e).Where(IsRom).ToArray());
     }
 
-    private void OnKeyDown(object? a, KeyEventArgs e)
+    private void OnKeyDown(object? sender, KeyEventArgs e)
     {
         if (e.Control && e.KeyCode == Keys.O) { addButton.PerformClick(); e.Handled = true; }
         if (e.Control && e.KeyCode == Keys.B && buildAll.Enabled) { buildAll.PerformClick(); e.Handled = true; }
     }
 
-    private void OnSelectionChanged(object? a, EventArgs b)
+    private void OnSelectionChanged(object? sender, EventArgs e)
     {
         if (!relisting && list.SelectedItem != current) Pick(list.SelectedItem as GameItem);
     }
 
-    private void OnListKeyDown(object? a, KeyEventArgs e)
+    private void OnListKeyDown(object? sender, KeyEventArgs e)
     {
         if (e.KeyCode == Keys.Delete) RemoveSelected();
     }
 
-    private void OnListMouseUp(object? a, MouseEventArgs e)
+    private void OnListMouseUp(object? sender, MouseEventArgs e)
     {
         if (e.Button == MouseButtons.Right) RowMenu(e.Location);
     }
 
-    private void OnListMouseMove(object? a, MouseEventArgs e)
+    private void OnListMouseMove(object? sender, MouseEventArgs e)
     {
         int i = list.IndexFromPoint(e.Location);
         if (i != hoverIndex) { hoverIndex = i; list.Invalidate(); }
     }
 
-    private void OnListMouseLeave(object? a, EventArgs b)
+    private void OnListMouseLeave(object? sender, EventArgs e)
     {
         hoverIndex = -1;
         list.Invalidate();
     }
 
-    private void OnTitleChanged(object? a, EventArgs b)
+    private void OnTitleChanged(object? sender, EventArgs e)
     {
         if (!loading && current != null) { current.Job.Title = titleField.Box.Text; Edited(listDirty: true); }
     }
 
-    private void OnTitleIdChanged(object? a, EventArgs b)
+    private void OnTitleIdChanged(object? sender, EventArgs e)
     {
         if (!loading && current != null) { current.Job.TitleId = idField.Box.Text.Trim(); Edited(listDirty: false); }
     }
@@ -403,27 +403,27 @@ public sealed partial class MainForm : Form
         Edited(listDirty: false);
     }
 
-    private void OnScaleChanged(object? a, EventArgs b)
+    private void OnScaleChanged(object? sender, EventArgs e)
     {
         ApplyOption(o => o.Scale = ScaleOrder[scale.Selected]);
     }
 
-    private void OnFilterChanged(object? a, EventArgs b)
+    private void OnFilterChanged(object? sender, EventArgs e)
     {
         ApplyOption(o => o.Filter = (FilterMode)filter.Selected);
     }
 
-    private void OnButtonsChanged(object? a, EventArgs b)
+    private void OnButtonsChanged(object? sender, EventArgs e)
     {
         ApplyOption(o => o.Layout = (ButtonLayout)buttons.Selected);
     }
 
-    private void OnBlendChanged(object? a, EventArgs b)
+    private void OnBlendChanged(object? sender, EventArgs e)
     {
         ApplyOption(o => o.FrameBlend = blend.On);
     }
 
-    private void OnResumeChanged(object? a, EventArgs b)
+    private void OnResumeChanged(object? sender, EventArgs e)
     {
         ApplyOption(o => o.Resume = (ResumeMode)resume.Selected);
     }
@@ -435,7 +435,7 @@ public sealed partial class MainForm : Form
         Edited(listDirty: false);
     }
 
-    private void OnRtcChanged(object? a, EventArgs b)
+    private void OnRtcChanged(object? sender, EventArgs e)
     {
         ApplyJobOption(o => o.Rtc = (RtcMode)rtc.Selected);
     }
